@@ -425,7 +425,7 @@ namespace Ellemex.Framework.ObjectIdPathMapper
         internal static bool IsConstraintViolationException(DbException exception)
         {
             SQLiteException sqlExc = exception as SQLiteException;
-            if (sqlExc != null && sqlExc.ErrorCode == SQLiteErrorCode.Constraint)
+            if (sqlExc != null && sqlExc.ResultCode == SQLiteErrorCode.Constraint)
             {
                 return true;
             }

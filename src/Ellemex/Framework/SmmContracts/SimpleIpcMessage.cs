@@ -1,0 +1,10 @@
+namespace Ellemex.Framework.SmmContracts
+{
+	/// <summary>
+	/// Messages broadcast through <see cref="ISimpleIpc"/>.
+	/// </summary>
+	public enum SimpleIpcMessage
+	{
+		DatabaseChanged
+	}
+}
