@@ -744,9 +744,9 @@ namespace Ellemex.Framework.ObjectIdPathMapper
 
 		public IEnumerable ComGetObjectIds(IEnumerable mediaPathCollection)
 		{
-			// OfType silently drops null and non-IMediaPath elements. The result can be shorter
-			// than the input and misaligned with it.
-			return GetObjectIds(mediaPathCollection.OfType<IMediaPath>());
+			// Cast keeps every element, so the result lines up with the input and a null entry
+			// aborts the batch as in GetObjectIds.
+			return GetObjectIds(mediaPathCollection.Cast<IMediaPath>());
 		}
 
 		public IEnumerable ComGetChangesBetweenIndexes(long firstIndex, long lastIndex)

@@ -70,10 +70,10 @@ namespace Ellemex.Framework.MediaLibrary
 					return args[1].ToString().IndexOf(args[0].ToString(), comparison) + 1;
 
 				case 3:
-					// The third argument goes straight to IndexOf as a 0-based start. It must lie
+					// The third argument is a 1-based start, as the result is 1-based. It must lie
 					// within the searched string.
 					return args[1].ToString().IndexOf(args[0].ToString(),
-						Convert.ToInt32(args[2], CultureInfo.InvariantCulture), comparison) + 1;
+						Convert.ToInt32(args[2], CultureInfo.InvariantCulture) - 1, comparison) + 1;
 
 				default:
 					throw new ArgumentException("Invalid number of arguments");
