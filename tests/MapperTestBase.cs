@@ -27,7 +27,7 @@ namespace Ellemex.Framework.ObjectIdPathMapper.Tests
 	public abstract class MapperTestBase : IDisposable
 	{
 		protected static readonly VolumeDescriptor Disk = new VolumeDescriptor("DISK-1", "Music");
-		protected readonly string Directory = Path.Combine(Path.GetTempPath(), "pm-" + Guid.NewGuid().ToString("N"));
+		protected readonly string TempDirectory = Path.Combine(Path.GetTempPath(), "pm-" + Guid.NewGuid().ToString("N"));
 		protected readonly RecordingIpc Ipc = new RecordingIpc();
 		protected PathMapper Mapper;
 
@@ -38,7 +38,7 @@ namespace Ellemex.Framework.ObjectIdPathMapper.Tests
 
 		protected string DatabasePath
 		{
-			get { return Path.Combine(Directory, "PathMapper.db"); }
+			get { return Path.Combine(TempDirectory, "PathMapper.db"); }
 		}
 
 		protected static MediaPath File(string path, VolumeDescriptor volume = null)
@@ -60,7 +60,7 @@ namespace Ellemex.Framework.ObjectIdPathMapper.Tests
 		public void Dispose()
 		{
 			Mapper.Dispose();
-			System.IO.Directory.Delete(Directory, true);
+			Directory.Delete(TempDirectory, true);
 		}
 	}
 }
