@@ -40,7 +40,15 @@ namespace Ellemex.Framework.ObjectIdPathMapper
                 // propagate as they are.
                 throw new PathMapperException("An exception during open OIDPathMapper database", ex);
             }
-            CheckDatabase();            
+            try
+            {
+                CheckDatabase();
+            }
+            catch
+            {
+                connection.Dispose();
+                throw;
+            }
         }
 
         public long AddVolume(string volumeDescriptor)

@@ -31,6 +31,7 @@ namespace Ellemex.Framework.ObjectIdPathMapper
             catch (Exception ex)
             {
                 Trace.TraceError("OIDPathMapper:Cannot begin a transaction: {0}", ex.Message);
+                mutex.ReleaseMutex();
                 throw;
             }
         }

@@ -33,6 +33,7 @@ namespace Ellemex.Framework.ObjectIdPathMapper.Tests
 		{
 			Assert.Equal("äb", Query("SELECT LOWER('ÄB')"));
 			Assert.Equal("ÄB", Query("SELECT UPPER('äb')"));
+			Assert.Equal(1L, Query("SELECT UPPER(NULL) IS NULL AND LOWER(NULL) IS NULL"));
 			Assert.Equal(0L, Query("SELECT CHARINDEX('B','abc')"));
 			Assert.Equal(2L, Query("SELECT CHARINDEX('B','abc' COLLATE NOCASE)"));
 			Assert.Equal("A,b,", Query("SELECT group_concat(v) FROM (SELECT v FROM (SELECT 'b' v UNION ALL SELECT '' UNION ALL SELECT 'A') ORDER BY v COLLATE NOCASE)"));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Linq;
+using System.Threading;
 using Ellemex.Framework.ObjectIdPathMapper;
 using Ellemex.Framework.SmmBasics;
 using Ellemex.Framework.SmmContracts;
@@ -199,6 +200,15 @@ namespace Ellemex.Framework.ObjectIdPathMapper.Tests
 
 			Assert.Equal(-1, Mapper.LastChangeIndex);
 			Assert.Null(PathOf(oid));
+
+			// A transaction that cannot begin must not leave the mutex held for other threads.
+			byte[] database = System.IO.File.ReadAllBytes(DatabasePath);
+			System.IO.File.WriteAllBytes(DatabasePath, new byte[database.Length]);
+			Assert.Throws<SQLiteException>(() => Mapper.ClearDatabase());
+			System.IO.File.WriteAllBytes(DatabasePath, database);
+			var otherThread = new Thread(() => Mapper.ClearDatabase()) { IsBackground = true };
+			otherThread.Start();
+			Assert.True(otherThread.Join(10000));
 		}
 	}
 }
