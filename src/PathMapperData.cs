@@ -15,7 +15,7 @@ namespace Ellemex.Framework.ObjectIdPathMapper
 	{
 		#region Data members
 
-		private PathMapperDatebase database;
+		private PathMapperDatabase database;
 		private bool disposed;
 
 		#endregion
@@ -32,14 +32,14 @@ namespace Ellemex.Framework.ObjectIdPathMapper
 			{
 				string defaultDir = DefaultSettings.BaseDirectoryForSharedData;
 				string fileName = Path.Combine(defaultDir, "PathMapper.db");
-				database = new PathMapperDatebase(fileName);
+				database = new PathMapperDatabase(fileName);
 			}
 			else
 			{
 				string dir = Path.GetDirectoryName(databasePath);
 				Directory.CreateDirectory(dir);
 
-				database = new PathMapperDatebase(databasePath);
+				database = new PathMapperDatabase(databasePath);
 			}
 		}
 
@@ -139,7 +139,7 @@ namespace Ellemex.Framework.ObjectIdPathMapper
 				}
 				catch (System.Data.Common.DbException ex)
 				{
-					if (PathMapperDatebase.IsConstraintViolationException(ex))
+					if (PathMapperDatabase.IsConstraintViolationException(ex))
 					{
 						// Another thread already inserted this path
 						folderId = database.GetFolderId(volumeId, path);	

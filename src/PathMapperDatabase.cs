@@ -14,7 +14,7 @@ namespace Ellemex.Framework.ObjectIdPathMapper
     /// Owns one open SQLite connection and at most one pending transaction. The schema is brought
     /// up to date in the constructor before any other call.
     /// </summary>
-    internal class PathMapperDatebase : IDisposable
+    internal class PathMapperDatabase : IDisposable
     {
         private SQLiteConnection connection;        
         private SQLiteTransaction transaction;
@@ -25,7 +25,7 @@ namespace Ellemex.Framework.ObjectIdPathMapper
         /// </summary>
         private List<string> databaseVersions = new List<string>();
 
-        public PathMapperDatebase(string databasePath)
+        public PathMapperDatabase(string databasePath)
         {            
             databaseVersions.Add("Ellemex.Framework.ObjectIdPathMapper.Resources.DBScheme1.sql");            
             string dbPah = string.Format(CultureInfo.InvariantCulture, "data source={0}", databasePath);
@@ -395,7 +395,7 @@ namespace Ellemex.Framework.ObjectIdPathMapper
         }
         #endregion
 
-        ~PathMapperDatebase()
+        ~PathMapperDatabase()
         {
             Dispose(false);
         }
