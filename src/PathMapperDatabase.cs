@@ -28,10 +28,10 @@ namespace Ellemex.Framework.ObjectIdPathMapper
         public PathMapperDatabase(string databasePath)
         {            
             databaseVersions.Add("Ellemex.Framework.ObjectIdPathMapper.Resources.DBScheme1.sql");            
-            string dbPah = string.Format(CultureInfo.InvariantCulture, "data source={0}", databasePath);
+            string connectionString = string.Format(CultureInfo.InvariantCulture, "data source={0}", databasePath);
             try
             {
-                connection = new SQLiteConnection(dbPah);
+                connection = new SQLiteConnection(connectionString);
                 connection.Open();                
             }
             catch (Exception ex)
@@ -132,12 +132,12 @@ namespace Ellemex.Framework.ObjectIdPathMapper
         private static string GetDatabaseScript(string resource)
         {
             string script = string.Empty;
-            Stream path = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource);
-            if (path == null)
+            Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource);
+            if (stream == null)
             {
                 return script;
             }
-            using (StreamReader reader = new StreamReader(path))
+            using (StreamReader reader = new StreamReader(stream))
             {
                 script = reader.ReadToEnd();
             }
