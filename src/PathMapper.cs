@@ -247,7 +247,7 @@ namespace Ellemex.Framework.ObjectIdPathMapper
 		/// <param name="oldMediaPath">The old path.</param>
 		/// <param name="newMediaPath">The new path.</param>
 		/// <returns>A tuple containing the old and new Oid.</returns>
-		/// <exception cref="PathMapping.PathMapperException">Thrown if the paths are equal or volumes are not compatible or file does not exist.</exception>
+		/// <exception cref="PathMapperException">Thrown if the paths are equal or volumes are not compatible or file does not exist.</exception>
 		public IMediaObjectIdChange Rename(IMediaPath oldMediaPath, IMediaPath newMediaPath)
 		{
 			if (oldMediaPath == null)
@@ -408,7 +408,7 @@ namespace Ellemex.Framework.ObjectIdPathMapper
 		/// </summary>
 		/// <param name="oldPath">Old path.</param>
 		/// <param name="newPath">New path.</param>
-		/// <exception cref="PathMapper.PathMapperException">Thrown if volume is unknown or target folder already exists.</exception>
+		/// <exception cref="PathMapperException">Thrown if volume is unknown or target folder already exists.</exception>
 		public void RenameFolder(IMediaPath oldPath, IMediaPath newPath)
 		{
 			if (oldPath == null)
@@ -496,7 +496,7 @@ namespace Ellemex.Framework.ObjectIdPathMapper
 		/// </summary>
 		/// <param name="oldPath">Old path to folder.</param>
 		/// <param name="newPath">New path to folder.</param>
-		/// <exception cref="PathMapper.PathMapperException">Thrown if volume is unknown or target folder already exists.</exception>
+		/// <exception cref="PathMapperException">Thrown if volume is unknown or target folder already exists.</exception>
 		public void MoveFolder(IMediaPath oldPath, IMediaPath newPath)
 		{
 
