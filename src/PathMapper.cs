@@ -105,8 +105,6 @@ namespace Ellemex.Framework.ObjectIdPathMapper
 		/// <exception cref="ArgumentException">if the file name cannot be converted.</exception>
 		public MediaObjectId GetObjectIdFromBaseName(long folderId, string baseName, bool isBaseNameEscaped)
 		{
-			string normalizedBaseName = null;
-
 			if (isBaseNameEscaped)
 			{
 				// Unescape before normalizing. For example, "a%20b.mp3" becomes "a b.mp3", so
@@ -114,7 +112,7 @@ namespace Ellemex.Framework.ObjectIdPathMapper
 				baseName = Uri.UnescapeDataString(baseName);
 			}
 
-			normalizedBaseName = MediaPath.NormalizeWindowsPath(baseName, false);
+			string normalizedBaseName = MediaPath.NormalizeWindowsPath(baseName, false);
 			return new MediaObjectId(folderId, normalizedBaseName);
 		}
 
@@ -658,10 +656,9 @@ namespace Ellemex.Framework.ObjectIdPathMapper
 		/// the corresponding checksum of the last change is null.</returns>
 		public IEnumerable<IMediaObjectIdChange> GetChangesBetweenIndexes(long firstIndex, long lastIndex)
 		{
-			IEnumerable<IMediaObjectIdChange> resultList = new List<IMediaObjectIdChange>();
+			IEnumerable<IMediaObjectIdChange> resultList;
 			using (new PathMapperLock(mutex, data, false))
 			{
-				// we could also return IEnumerable<IMediaObjectIdChange> 
 				resultList = data.GetHistory(firstIndex, lastIndex).Select(item =>
 				new MediaObjectIdChange
 				{
