@@ -182,11 +182,11 @@ namespace Ellemex.Framework.ObjectIdPathMapper
 
 		#endregion
 
-		public void AddMediaObjectIdChange(IMediaObjectIdChange param)
+		public void AddMediaObjectIdChange(IMediaObjectIdChange oidChange)
 		{
 			// OIDs are stored in their string form. GetChangesBetweenIndexes parses them back with
 			// the MediaObjectId string constructor.
-			database.AddHistory(param.OldValue.ToString(), param.NewValue.ToString(), param.Timestamp);
+			database.AddHistory(oidChange.OldValue.ToString(), oidChange.NewValue.ToString(), oidChange.Timestamp);
 		}
 
 
