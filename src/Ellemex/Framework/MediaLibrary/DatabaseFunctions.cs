@@ -22,7 +22,7 @@ namespace Ellemex.Framework.MediaLibrary
 				throw new ArgumentException("Invalid number of arguments");
 			}
 
-			return args[0] is DBNull ? DBNull.Value : (object)args[0].ToString().ToUpper(CultureInfo.CurrentCulture);
+			return args[0] is DBNull ? DBNull.Value : args[0].ToString().ToUpper(CultureInfo.CurrentCulture);
 		}
 
 
@@ -45,7 +45,7 @@ namespace Ellemex.Framework.MediaLibrary
 				throw new ArgumentException("Invalid number of arguments");
 			}
 
-			return args[0] is DBNull ? DBNull.Value : (object)args[0].ToString().ToLower(CultureInfo.CurrentCulture);
+			return args[0] is DBNull ? DBNull.Value : args[0].ToString().ToLower(CultureInfo.CurrentCulture);
 		}
 	}
 
